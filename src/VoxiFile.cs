@@ -130,6 +130,7 @@ namespace Ixritra.GX.Voxi
             // gets a new GUID so the two documents differ.
             LoadVoxiDocument(destFilename);
             UpdateDocumentGuid();
+            UpdateAllPaths();
 
             // Removes every executions element when results are not kept.
             if (!isResultsNodeRequired)
