@@ -123,6 +123,7 @@ namespace Ixritra.GX.Voxi
                 DeleteIfExists(destFilename); // Delete file
                 DeleteIfExists(String.Format("{0}.xml", destFilename)); // Delete file
                 DeleteDirIfExists(String.Format("{0}.data", destFilename)); // Delete directory
+                CSYS.Progress(0);
                 return;
             }
 
@@ -231,8 +232,9 @@ namespace Ixritra.GX.Voxi
                 
         /// <summary>
         /// Any existing destination .data folder is deleted first, so its old contents never mix
-        /// with the copy. Failures on single files or folders are only traced and the loop moves
-        /// on. The main file is copied last, and only if the user did not stop the copy.
+        /// with the copy. A folder that fails to be created is only traced and the loop moves on; a
+        /// file that fails to copy is traced and ends the copy with its error. The main file is
+        /// copied last, and only if the user did not stop the copy.
         /// </summary>
         public bool DoDeepCopy(string sourceFileName, string destFileName)
         {
@@ -298,6 +300,7 @@ namespace Ixritra.GX.Voxi
                     catch (Exception e)
                     {
                         Trace.TraceInformation(_n("VOXI save as error: {0}"), new object[] { e.Message });
+                        throw;
                     }
                 }
             }

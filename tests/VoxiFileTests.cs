@@ -122,4 +122,13 @@ public class VoxiFileTests : IDisposable
         Assert.False(File.Exists(dest + ".xml"));
         Assert.False(Directory.Exists(dest + ".data"));
     }
+
+    [Fact]
+    public void ADataFileThatFailsToCopyFailsTheSave()
+    {
+        string dest = Path.Combine(dir, "locked.voxi");
+        using (File.Open(Path.Combine(source + ".data", "density.bin"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => SaveAsNonInteractive(dest, "", 1, 1));
+        Assert.False(File.Exists(dest));
+    }
 }
