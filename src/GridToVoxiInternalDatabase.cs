@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Ixritra.GX.Controls.Helpers;
 using Ixritra.GX;
@@ -26,6 +27,7 @@ namespace Ixritra.GX.Voxi
         [GeoEngine.Core.GXNet.CGXAttribute("")]		// Import grd to VOXI gdb.
         public void Import()
         {
+            int iStored = CSYS.iInteractive();	// Interactive flag.
             try
             {
                 // Read import parameters.
@@ -77,8 +79,7 @@ namespace Ixritra.GX.Voxi
                 sampleDecimation = CSYS.iGetInt("VOXI_GRID_GDB_IMPORT", "DECIMATION");
 
                 // The interactive state is switched off while the GX steps below run and put back
-                // afterwards. If an exception is thrown first, the restore call below is skipped.
-                int iStored = CSYS.iInteractive();	// Interactive flag.
+                // afterwards, also when a step throws.
                 CSYS.SetInteractive(0);
 
                 // Importing grid into VOXI gdb.
@@ -104,8 +105,6 @@ namespace Ixritra.GX.Voxi
                 if (elevationType == 2)
                     DeleteChannel("_DEM");
 
-                CSYS.SetInteractive(iStored);
-
             }
             catch (Exception x)
             {
@@ -113,6 +112,10 @@ namespace Ixritra.GX.Voxi
                 // quietly.
                 if (x.Message.Length > 0)	// Exception with empty message should be ignored.
                     CSYS.Abort(x.Message);
+            }
+            finally
+            {
+                CSYS.SetInteractive(iStored);
             }
         }
 
@@ -254,12 +257,12 @@ namespace Ixritra.GX.Voxi
             if (elevationType == 0)
             {
                 // The constant a part of the expression
-                CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELINPUTBOX", string.Format("C0 = {0}", constantValue));
+                CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELINPUTBOX", string.Format(CultureInfo.InvariantCulture, "C0 = {0}", constantValue));
             }
             else
             {
                 // The _DEM + constant part of the expression
-                CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELINPUTBOX", string.Format("C0 = _DEM+{0}", constantValue));
+                CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELINPUTBOX", string.Format(CultureInfo.InvariantCulture, "C0 = _DEM+{0}", constantValue));
             }
 
             CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELEXPRESSIONFILE", ""); // Math expression not stored as Ixritra VV file.
@@ -272,12 +275,12 @@ namespace Ixritra.GX.Voxi
         }
 
         /// <summary>
-        /// Overwrites the channel in place with factor times the channel. The value goes through
-        /// string.Format, so the current culture decides the decimal separator.
+        /// Overwrites the channel in place with factor times the channel. The value is written with
+        /// the invariant culture, so the decimal separator is always a point.
         /// </summary>
         void MultiplyByConstant(string channel, double unitsFactor)
         {
-            CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELINPUTBOX", string.Format("C0 = {0}*{1}", unitsFactor, channel));
+            CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELINPUTBOX", string.Format(CultureInfo.InvariantCulture, "C0 = {0}*{1}", unitsFactor, channel));
             CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELEXPRESSIONFILE", ""); // Math expression not stored as Ixritra VV file.
             CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELSTOREDID0", "C0");
             CSYS.SetString("MATHEXPRESSIONBUILDER", "CHANNELSTOREDVALUE0", channel); // Output channel is channel argument.

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -68,6 +69,24 @@ public class GridToVoxiInternalDatabaseTests : IDisposable
         Assert.Contains("CHANNELINPUTBOX=C0 = 0.3048*_DEM;", output);
         Assert.Contains("CHANNELINPUTBOX=C0 = _DEM+50;", output);
         Assert.Equal(1, CSYS.iInteractive());
+    }
+
+    [Fact]
+    public void ImportWritesTheFactorAndConstantWithAPointUnderADecimalCommaCulture()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            string output = Import("1", "50.5", UnitFile("dem.grd", "ft"), UnitFile("area.ply", "m"));
+
+            Assert.Contains("CHANNELINPUTBOX=C0 = 0.3048*_DEM;", output);
+            Assert.Contains("CHANNELINPUTBOX=C0 = _DEM+50.5;", output);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Theory]
