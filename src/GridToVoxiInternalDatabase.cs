@@ -227,10 +227,10 @@ namespace Ixritra.GX.Voxi
                     // Set units for output channel to the same as polygon or grid.
                     using (var db = CDB.Open(gdbFileName, "SUPER", ""))
                     {
-                        int CHAN = db.FindChan("_DEM");
-                        db.LockSymb(CHAN, 1, -1);
-                        db.SetChanUnit(CHAN, polyUnits);
-                        db.UnLockSymb(CHAN);
+                        int chanIndex = db.FindChan("_DEM");
+                        db.LockSymb(chanIndex, 1, -1);
+                        db.SetChanUnit(chanIndex, polyUnits);
+                        db.UnLockSymb(chanIndex);
                     }
                 }
             }
@@ -240,9 +240,9 @@ namespace Ixritra.GX.Voxi
         {
             using (var db = CDB.Open(gdbFileName, "SUPER", ""))
             {
-                int CHAN = db.FindChan(chanName);
-                db.LockSymb(CHAN, 1, -1);
-                db.DeleteSymb(CHAN);
+                int chanIndex = db.FindChan(chanName);
+                db.LockSymb(chanIndex, 1, -1);
+                db.DeleteSymb(chanIndex);
                 db.Commit();
             }
         }

@@ -176,10 +176,10 @@ namespace Ixritra.GX.Voxi
 
         void AddStyleSheetNode()
         {
-            string path = string.Format(_n("type='text/xsl' href='{0}'"), xsltFilename);
+            string data = string.Format(_n("type='text/xsl' href='{0}'"), xsltFilename);
             voxiDocument.AddFirst(new XProcessingInstruction(
                _n("xml-stylesheet"),
-               path
+               data
             ));
         }
 
@@ -187,10 +187,10 @@ namespace Ixritra.GX.Voxi
         {
             // Only the first voxi element in the schema namespace gets a new id. A missing element
             // or missing id attribute leaves the document unchanged.
-            var documentnNode = (from c in voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}voxi") select c).FirstOrDefault();
-            if (documentnNode != null)
+            var documentNode = (from c in voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}voxi") select c).FirstOrDefault();
+            if (documentNode != null)
             {
-                var guidAttribute = documentnNode.Attribute(XName.Get(_n("id")));
+                var guidAttribute = documentNode.Attribute(XName.Get(_n("id")));
                 if (guidAttribute != null)
                 {
                     guidAttribute.Value = Guid.NewGuid().ToString();
@@ -205,8 +205,8 @@ namespace Ixritra.GX.Voxi
 
         void RemoveResultsNode()
         {
-            var executionClms = from c in voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}executions") select c;
-            executionClms.Remove();
+            var executionNodes = from c in voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}executions") select c;
+            executionNodes.Remove();
         }
 
         /// <summary>
@@ -254,10 +254,10 @@ namespace Ixritra.GX.Voxi
             destDataFolder = datapathdest;
 
             // Copy the companion XML file
-            string inspath = string.Format(_n("{0}.xml"), sourceFileName);
-            string destinsightpath = string.Format(_n("{0}.xml"), destFileName);
-            if (File.Exists(inspath))
-                File.Copy(inspath, destinsightpath, true);
+            string sourceXmlPath = string.Format(_n("{0}.xml"), sourceFileName);
+            string destXmlPath = string.Format(_n("{0}.xml"), destFileName);
+            if (File.Exists(sourceXmlPath))
+                File.Copy(sourceXmlPath, destXmlPath, true);
 
             List<CopyFile> files = new List<CopyFile>();
             CreateFileListDirectory(strDataDirPath, datapathdest, ref files);
