@@ -98,9 +98,9 @@ namespace Ixritra.GX.Voxi
             CSYS.GtString("VOXI_SAVE_AS", "SOURCE_FILENAME", ref sourceFilename);
             CSYS.GtString("VOXI_SAVE_AS", "DEST_FILENAME", ref destFilename);
             CSYS.GtString("VOXI_SAVE_AS", "XSLT_FILENAME", ref xsltFilename);
-            isResultsNodeRequired = (CSYS.iGetInt("VOXI_SAVE_AS", "KEEP_RESULTS") == 1) ? true : false;
-            isFileOverWritten = (CSYS.iGetInt("VOXI_SAVE_AS", "OVERWRITE") == 1) ? true : false;
-            isDeepCopyRequired = (CSYS.iGetInt("VOXI_SAVE_AS", "DEEP_COPY") == 1) ? true : false;
+            isResultsNodeRequired = CSYS.iGetInt("VOXI_SAVE_AS", "KEEP_RESULTS") == 1;
+            isFileOverWritten = CSYS.iGetInt("VOXI_SAVE_AS", "OVERWRITE") == 1;
+            isDeepCopyRequired = CSYS.iGetInt("VOXI_SAVE_AS", "DEEP_COPY") == 1;
 
             VoxiDocSaveAs(sourceFilename, destFilename);
         }
@@ -187,7 +187,7 @@ namespace Ixritra.GX.Voxi
         {
             // Only the first voxi element in the schema namespace gets a new id. A missing element
             // or missing id attribute leaves the document unchanged.
-            var documentNode = (from c in voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}voxi") select c).FirstOrDefault();
+            var documentNode = voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}voxi").FirstOrDefault();
             if (documentNode != null)
             {
                 var guidAttribute = documentNode.Attribute(XName.Get(_n("id")));
@@ -205,7 +205,7 @@ namespace Ixritra.GX.Voxi
 
         void RemoveResultsNode()
         {
-            var executionNodes = from c in voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}executions") select c;
+            var executionNodes = voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}executions");
             executionNodes.Remove();
         }
 
@@ -216,7 +216,7 @@ namespace Ixritra.GX.Voxi
         /// </summary>
         void UpdateConstraintVoxelPath()
         {
-            var voxelNodes = from c in voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}voxel") select c;
+            var voxelNodes = voxiDocument.Descendants("{http://ixritra.com/schema/vid/voxelInversionDocument.xsd}voxel");
 
             foreach (var n in voxelNodes)
             {
@@ -224,8 +224,7 @@ namespace Ixritra.GX.Voxi
                 if (storageNameAttrib != null)
                 {
                     string strFileName = System.IO.Path.GetFileName(storageNameAttrib.Value);
-                    string newpath = destDataFolder + System.IO.Path.DirectorySeparatorChar + strFileName;
-                    storageNameAttrib.Value = newpath;
+                    storageNameAttrib.Value = destDataFolder + System.IO.Path.DirectorySeparatorChar + strFileName;
                 }
             }
         }
@@ -281,7 +280,7 @@ namespace Ixritra.GX.Voxi
                         }
                         catch (Exception e)
                         {
-                            Trace.TraceInformation(_n("VOXI save as error: {0}"), new object[] { e.Message });
+                            Trace.TraceInformation(_n("VOXI save as error: {0}"), e.Message);
                         }
                     }
                 }
@@ -299,7 +298,7 @@ namespace Ixritra.GX.Voxi
                     }
                     catch (Exception e)
                     {
-                        Trace.TraceInformation(_n("VOXI save as error: {0}"), new object[] { e.Message });
+                        Trace.TraceInformation(_n("VOXI save as error: {0}"), e.Message);
                         throw;
                     }
                 }
